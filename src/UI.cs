@@ -246,7 +246,7 @@ namespace GarnoVex
             advOpen = open;
             int d = open ? advH : -advH;
             SuspendLayout();
-            foreach (Control c in Controls) if (c != adv && c.Top > advTop) c.Top += d;
+            foreach (Control c in Controls) if (c != adv && c.Top >= advTop) c.Top += d;
             adv.Visible = open;
             ClientSize = new Size(ClientSize.Width, ClientSize.Height + d);
             ResumeLayout();
