@@ -57,20 +57,27 @@ static class Stand
 
     public static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, All).Invoke(o, args); }
 
-    // Sends keys to a control as a person types them (key down, then the character).
+    // Presses keys on a control as the keyboard does (the key-down event).
     public static void Type(Control c, params Keys[] keys)
     {
-        MethodInfo down = typeof(Control).GetMethod("OnKeyDown", All), press = typeof(Control).GetMethod("OnKeyPress", All);
-        foreach (Keys k in keys)
-        {
-            KeyEventArgs e = new KeyEventArgs(k);
-            down.Invoke(c, new object[] { e });
-            char ch = (char)(k & Keys.KeyCode);
-            if (!e.SuppressKeyPress && ch >= '0' && ch <= 'Z') press.Invoke(c, new object[] { new KeyPressEventArgs(char.ToLowerInvariant(ch)) });
-        }
+        foreach (Keys k in keys) typeof(Control).GetMethod("OnKeyDown", All).Invoke(c, new object[] { new KeyEventArgs(k) });
     }
 
-    // Closes every message box that opens while action runs, and returns the last one's text.
+    // Clicks the control under root whose text is text.
+    public static void Click(Control root, string text)
+    {
+        foreach (Control c in Tree(root))
+            if (c.Text == text) { typeof(Control).GetMethod("OnClick", All).Invoke(c, new object[] { EventArgs.Empty }); return; }
+        throw new ArgumentException("no control «" + text + "»");
+    }
+
+    public static System.Collections.Generic.IEnumerable<Control> Tree(Control c)
+    {
+        yield return c;
+        foreach (Control k in c.Controls) foreach (Control x in Tree(k)) yield return x;
+    }
+
+    // Closes every message box that opens while action runs, and returns the last one's caption.
     public static string Dismissing(Action action)
     {
         string seen = null;
@@ -78,16 +85,10 @@ static class Stand
         t.Tick += delegate
         {
             foreach (Form f in Application.OpenForms)
-                if (f.GetType().Name.Contains("MessageBox")) { seen = string.Join(" ", Texts(f)); f.Close(); break; }
+                if (f.GetType().Name.Contains("MessageBox")) { seen = f.Text; f.Close(); break; }
         };
         t.Start();
         try { action(); } finally { t.Stop(); t.Dispose(); }
         return seen;
-    }
-
-    static System.Collections.Generic.IEnumerable<string> Texts(Control c)
-    {
-        yield return c.Text;
-        foreach (Control k in c.Controls) foreach (string s in Texts(k)) yield return s;
     }
 }
