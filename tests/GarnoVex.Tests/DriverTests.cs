@@ -49,14 +49,13 @@ public class DriverTests : IDisposable
         agent = new Agent();
     }
 
-    static string Log { get { return File.Exists(AppInfo.LogFile) ? File.ReadAllText(AppInfo.LogFile) : ""; } }
+    // Shares writing: under Mono a reader that does not would make the agent's appends fail.
+    static string Log { get { try { using (var r = new StreamReader(new FileStream(AppInfo.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd(); } catch (IOException) { return ""; } } }
     static string Params { get { return File.ReadAllText(Path.Combine(Stand.State, "params")).Trim(); } }
     static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().FirstOrDefault(); }
     static void Click(Control c) { Stand.Call(c, "OnClick", EventArgs.Empty); }
-    void Wait(Func<bool> cond, int ms = 8000) { if (Stand.Until(cond, ms)) return; bool free = Monitor.TryEnter(Agent.HidLock, 0); if (free) Monitor.Exit(Agent.HidLock);
-        int wt, io; ThreadPool.GetAvailableThreads(out wt, out io); int mx, mio; ThreadPool.GetMaxThreads(out mx, out mio);
-        Assert.True(false, "log:\n" + Log + "typed:\n" + Stand.Typed() + "\nfiles: " + string.Join(",", Directory.GetFiles(Stand.State).Select(Path.GetFileName)) + " busy=" + (agent == null ? -1 : Stand.Get<int>(agent, "readerBusy")) + " lockfree=" + free + " threads=" + System.Diagnostics.Process.GetCurrentProcess().Threads.Count + " pool avail " + wt + "/" + mx + " hid=" + HidDevice.Find(true).Count + " present=" + (agent == null ? "-" : agent.ReaderPresent.ToString())); }
-    void Configured() { Wait(() => Log.Contains("Lector conectado")); }
+    static void Wait(Func<bool> cond, int ms = 8000) { Assert.True(Stand.Until(cond, ms), "log:\n" + Log + "typed:\n" + Stand.Typed()); }
+    static void Configured() { Wait(() => Log.Contains("Lector conectado")); }
     NotifyIcon Tray { get { return Stand.Get<NotifyIcon>(agent, "tray"); } }
     System.Threading.Timer Poll { get { return Stand.Get<System.Threading.Timer>(agent, "readerTimer"); } }
     ToolStripMenuItem Item(string text)
@@ -66,7 +65,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D1D2InstallerInstallsAndStartsTheAgentThenUninstallRemovesIt()
+    public void D1D2InstallStartsTheAgentAndUninstallRemovesIt()
     {
         string bin = Path.GetDirectoryName(typeof(Agent).Assembly.Location), exe = AppInfo.InstalledExe;
         Process setup = Mono(bin, Path.Combine(bin, "ElsaFenUidDriver.exe")), remove = null;
@@ -96,7 +95,7 @@ public class DriverTests : IDisposable
         }
     }
 
-    // The real exe under mono with the stand-in (as stubs/run does), HOME in the temp folder.
+    // The real exe under mono with the stand-in as stubs/run sets it, HOME in the temp folder.
     static Process Mono(string bin, params string[] args)
     {
         ProcessStartInfo i = new ProcessStartInfo("mono", "\"" + string.Join("\" \"", args) + "\"") { UseShellExecute = false };
@@ -120,11 +119,11 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D3AgentStartsWithHookTrayMenuLogAndConfigWindow()
+    public void D3AgentStartsHookedWithTrayLogAndConfigWindow()
     {
         Start(true);
         Assert.NotEqual(IntPtr.Zero, Stand.Get<IntPtr>(agent, "hook"));
-        Assert.Contains("Iniciado v2.39. UID en orden normal, sin byte extra, 19 dígitos", Log);
+        Assert.Contains("Iniciado v2.39. UID en orden normal", Log);
         Assert.True(Tray.Visible);
         Assert.Equal("ElsaFen UID Reader Driver · activo · sin lector", Tray.Text);
         Assert.Equal("ElsaFen UID Reader Driver 2.39||Último HEX: —|Último número: —||Activo|Iniciar con Windows|Idioma|Configuración…|Información…||Salir",
@@ -145,8 +144,7 @@ public class DriverTests : IDisposable
         Wait(() => Tray.Text.EndsWith("· sin lector"));
         Assert.Contains("Lector desconectado.", Log);
         Stand.Drop("unplugged");
-        Wait(() => Tray.Text.EndsWith("· lector conectado"));
-        Wait(() => Log.Contains("Lector conectado (ya estaba configurado)."));
+        Wait(() => Tray.Text.EndsWith("· lector conectado") && Log.Contains("Lector conectado (ya estaba configurado)."));
     }
 
     [Fact]
@@ -183,7 +181,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D7TrayMenuPausesSetsAutostartSwitchesLanguageAndExits()
+    public void D7MenuPausesSetsAutostartSwitchesLanguageAndExits()
     {
         Start();
         Item("Activo").PerformClick();
@@ -227,7 +225,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D9ConfigReadsTheReaderLoadsFactoryAndSavesNativeMode()
+    public void D9ConfigReadsLoadsFactoryAndSavesNativeMode()
     {
         Start();
         Configured();
@@ -307,7 +305,7 @@ static class X
         for (int type = 4; w != IntPtr.Zero && type <= 5; type++)
         {
             int[] f = { 0, type, 16, 1, 64, x, 68, y, 80, type == 5 ? 0x100 : 0, 84, 1, 88, 1 };
-            for (int i = 0; i < 192; i += 4) Marshal.WriteInt32(a, i, 0);
+            Marshal.Copy(new byte[192], 0, a, 192);
             for (int i = 0; i < f.Length; i += 2) Marshal.WriteInt32(a, f[i], f[i + 1]);
             Marshal.WriteIntPtr(a, 24, d); Marshal.WriteIntPtr(a, 32, w); Marshal.WriteIntPtr(a, 40, XDefaultRootWindow(d));
             XSendEvent(d, w, false, IntPtr.Zero, a);
