@@ -75,7 +75,7 @@ public class DriverTests : IDisposable
             Assert.True(setup.WaitForExit(10000));
             Wait(() => Log.Contains("Iniciado v2.39") && Log.Contains("Lector conectado"), 15000);
             Assert.Equal(File.ReadAllBytes(Path.Combine(bin, "ElsaFenUidDriver.exe")), File.ReadAllBytes(exe));
-            Assert.NotNull(Installed());
+            Assert.Contains(Installed(), c => c.EndsWith(exe + "\0--config\0"));
             Assert.Equal("\"" + exe + "\"", Reg("run", "ElsaFenUidDriver"));
             Assert.Equal("\"" + exe + "\" --uninstall", Reg("uninstall/elsafenuiddriver", "UninstallString"));
 
@@ -89,9 +89,8 @@ public class DriverTests : IDisposable
         finally
         {
             // Under Mono the exit event stays inside its process: the installed agent is ended here.
-            string a = Installed();
             foreach (Process p in new[] { setup, remove }) if (p != null && !p.HasExited) p.Kill();
-            if (a != null) Process.GetProcessById(int.Parse(Path.GetFileName(a))).Kill();
+            foreach (string c in Installed()) Process.GetProcessById(int.Parse(c.Split('|')[0])).Kill();
         }
     }
 
@@ -105,10 +104,11 @@ public class DriverTests : IDisposable
         return Process.Start(i);
     }
 
-    // The /proc entry of the installed agent started with --config.
-    static string Installed()
+    // "pid|command line" of each process running the installed exe.
+    static string[] Installed()
     {
-        return Directory.GetDirectories("/proc").FirstOrDefault(d => { try { return File.ReadAllText(d + "/cmdline").Contains(AppInfo.InstalledExe + "\0--config"); } catch { return false; } });
+        return Directory.GetDirectories("/proc").Select(d => { try { return Path.GetFileName(d) + "|" + File.ReadAllText(d + "/cmdline"); } catch { return ""; } })
+            .Where(c => c.Contains(AppInfo.InstalledExe)).ToArray();
     }
 
     // A value the child processes wrote in Mono's registry (one values.xml per key).
