@@ -61,7 +61,7 @@ namespace GarnoVex
             if (r.InputReverse) b.Reverse();
             if (r.PadPos == 1) b.Insert(0, r.PadVal);
             else if (r.PadPos == 2) b.Add(r.PadVal);
-            return FromBytes(b.ToArray()).ToString().PadLeft(r.Digits, '0');
+            return Sample.D(b.ToArray(), r.Digits);
         }
 
         // The bytes as one unsigned big-endian number.
