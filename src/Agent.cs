@@ -186,6 +186,7 @@ namespace GarnoVex
         void ShowInfo()
         {
             if (info == null || info.IsDisposed) info = new InfoForm(this, cfg);
+            if (lastHex.Length > 0) info.SetLast(lastHex, lastDec);
             info.Show();
             info.Activate();
         }

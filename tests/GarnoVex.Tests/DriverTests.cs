@@ -155,9 +155,15 @@ public class DriverTests : IDisposable
         Stand.Call(agent, "ShowInfo");
         Stand.Put("card", "04A1B2C3D4E5F6");
         Wait(() => Stand.Typed() == "0001303689068602870\n" && Item("Último HEX: 8804A1B2C3D4E5F6") != null);
-        InfoForm info = Open<InfoForm>();
-        Assert.Equal("8804A1B2C3D4E5F6", Stand.Get<Label>(info, "lastHex").Text);
-        Assert.Equal("0001303689068602870", Stand.Get<Label>(info, "lastDec").Text);
+        // The open window follows the reading; one opened after it shows it too.
+        for (int i = 0; i < 2; i++)
+        {
+            InfoForm info = Open<InfoForm>();
+            Assert.Equal("8804A1B2C3D4E5F6", Stand.Get<Label>(info, "lastHex").Text);
+            Assert.Equal("0001303689068602870", Stand.Get<Label>(info, "lastDec").Text);
+            info.Close();
+            Stand.Call(agent, "ShowInfo");
+        }
         Item("Último número: 0001303689068602870").PerformClick();
         Assert.Equal("0001303689068602870", Clipboard.GetText());
     }
