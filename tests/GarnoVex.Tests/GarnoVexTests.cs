@@ -190,4 +190,33 @@ public class GarnoVexTests : IDisposable
         Assert.True(Stand.Until(() => !Get<Toggle>("zkPoll").Checked, 5000));
         Assert.Contains("Lectura continua parada: el lector no responde.", Log);
     }
+    [Fact]
+    public void G8DiagnosticsListsTheReaderAndTheHeaderFollowsIt()
+    {
+        ComboBox devs = Get<ComboBox>("devs");
+        Label header = Get<Label>("devStatus");
+        Stand.Put("unplugged", "");
+        Stand.Click(Page(3), "Buscar lector");
+        Assert.Contains("0 interfaz(es) HID de lector compatible", Log);
+        Assert.Empty(devs.Items);
+        Assert.Equal("●  Sin lector", header.Text);
+        Stand.Click(Page(2), "Pitido");
+        Assert.Contains("No hay lector conectado. Pulsa «Buscar lector».", Log);
+        Stand.Drop("unplugged");
+        Stand.Click(Page(3), "Buscar lector");
+        Assert.Equal("●  Lector conectado", header.Text);
+        Assert.Equal(2, devs.Items.Count);
+        Assert.Contains("   VID FFFF  PID 0035  feature 64  ", Log);
+        Assert.StartsWith("VID FFFF  PID 0035  feature 64", devs.SelectedItem.ToString());
+        Stand.Click(Page(3), "Ver todos los HID");
+        Assert.Contains("3 interfaz(es) HID en total", Log);
+        Assert.Contains("   VID 1234  PID 5678  feature 0  ", Log);
+        Stand.Click(Page(2), "Pitido");
+        Assert.Contains("ZKTeco · pitido  TX → 02 00 03 11 05 01 16 03", Log);
+        Assert.Contains("ZKTeco · pitido  RX ← 00 02 00 01 00 01 03", Log);
+        Stand.Click(Page(3), "Copiar registro");
+        Assert.Contains("RX ← 00 02 00 01 00 01 03", Clipboard.GetText());
+        Stand.Click(Page(3), "Vaciar");
+        Assert.Equal("", Log);
+    }
 }
