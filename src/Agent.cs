@@ -210,9 +210,10 @@ namespace GarnoVex
             // HidLock makes sure the poll, ReadParams and WriteParams never talk to a reader at
             // the same time.
             Monitor.Enter(HidLock);
+            List<HidDevice> devs = null;
             try
             {
-                List<HidDevice> devs = HidDevice.Find(false);
+                devs = HidDevice.Find(false);
                 HashSet<string> present = new HashSet<string>();
                 foreach (HidDevice d in devs)
                 {
@@ -258,10 +259,14 @@ namespace GarnoVex
                 ReaderPresent = present.Count > 0;
                 // This runs on a timer thread, so the tray update is posted to the UI thread.
                 if (was != ReaderPresent) { ui.Post(delegate { UpdateTray(); }, null); if (!ReaderPresent) AppInfo.Log("Lector desconectado."); }
-                foreach (HidDevice d in devs) d.Dispose();
             }
             catch (Exception ex) { AppInfo.Log("Error con el lector: " + ex.Message); }
-            finally { Monitor.Exit(HidLock); Interlocked.Exchange(ref readerBusy, 0); }
+            finally
+            {
+                // The handles are closed even when a reader fails in the middle of the poll.
+                if (devs != null) foreach (HidDevice d in devs) d.Dispose();
+                Monitor.Exit(HidLock); Interlocked.Exchange(ref readerBusy, 0);
+            }
         }
 
         /// <summary>
@@ -283,9 +288,10 @@ namespace GarnoVex
                 byte[] res = null; string err = null;
                 lock (HidLock)
                 {
+                    List<HidDevice> rs = null;
                     try
                     {
-                        List<HidDevice> rs = Readers();
+                        rs = Readers();
                         if (rs.Count == 0) { err = "msg.noreader"; }
                         else
                         {
@@ -295,9 +301,9 @@ namespace GarnoVex
                             if (got != null && got[0] == 0 && got.Length >= 15) { res = new byte[14]; Array.Copy(got, 1, res, 0, 14); }
                             else err = "msg.noresp";
                         }
-                        foreach (HidDevice d in rs) d.Dispose();
                     }
                     catch (Exception ex) { err = "msg.noresp"; AppInfo.Log("Error al leer el lector: " + ex.Message); }
+                    finally { if (rs != null) foreach (HidDevice d in rs) d.Dispose(); }
                 }
                 ui.Post(delegate { done(res, err); }, null);
             });
@@ -311,9 +317,10 @@ namespace GarnoVex
                 string msg;
                 lock (HidLock)
                 {
+                    List<HidDevice> rs = null;
                     try
                     {
-                        List<HidDevice> rs = Readers();
+                        rs = Readers();
                         int ok = 0;
                         foreach (HidDevice d in rs)
                         {
@@ -321,7 +328,6 @@ namespace GarnoVex
                             byte[] x = sel == null ? null : Send(d, ProtoZK.Frame(0, 18, p));
                             if (x != null && x[0] == 0) ok++;
                         }
-                        foreach (HidDevice d in rs) d.Dispose();
                         if (rs.Count == 0) msg = "msg.noreader";
                         else if (ok == 0) msg = "msg.error";
                         else
@@ -339,6 +345,7 @@ namespace GarnoVex
                         }
                     }
                     catch (Exception ex) { msg = "msg.error"; AppInfo.Log("Error al grabar el lector: " + ex.Message); }
+                    finally { if (rs != null) foreach (HidDevice d in rs) d.Dispose(); }
                 }
                 ui.Post(delegate { done(msg); }, null);
             });
