@@ -517,7 +517,7 @@ namespace GarnoVex
             foreach (KeyEvt e in evs)
             {
                 Native.INPUT i = new Native.INPUT();
-                i.type = 1;
+                i.type = Native.INPUT_KEYBOARD;
                 i.u.ki.wVk = (ushort)e.Vk;
                 i.u.ki.wScan = (ushort)e.Scan;
                 // The extended flag is carried over so an extended key replays as the same
@@ -546,7 +546,7 @@ namespace GarnoVex
         static Native.INPUT K(ushort vk, int ch, uint flags)
         {
             Native.INPUT i = new Native.INPUT();
-            i.type = 1; i.u.ki.wVk = vk; i.u.ki.wScan = (ushort)ch; i.u.ki.dwFlags = flags; i.u.ki.dwExtraInfo = LL.Magic;
+            i.type = Native.INPUT_KEYBOARD; i.u.ki.wVk = vk; i.u.ki.wScan = (ushort)ch; i.u.ki.dwFlags = flags; i.u.ki.dwExtraInfo = LL.Magic;
             return i;
         }
 

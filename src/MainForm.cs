@@ -210,7 +210,7 @@ internal class MainForm : Form {
             this.nav.Insert(0, it);
         }
         Label ver = new Label();
-        ver.Text = "v0.6 · uso interno";
+        ver.Text = Version + " · uso interno";
         ver.ForeColor = Theme.Gray; ver.Font = Theme.Small;
         ver.Dock = DockStyle.Bottom; ver.Height = 32; ver.Padding = new Padding(24, 0, 0, 0);
         nav.Controls.Add(ver);
