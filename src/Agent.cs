@@ -229,10 +229,10 @@ namespace GarnoVex
                         continue;
                     }
                     byte[] p = AppInfo.ReaderParams();
-                    // Command 19 is only sent after command 9 was answered. A device that answers
+                    // Command 13 is only sent after command 09 was answered. A device that answers
                     // neither is still added to the set, so it is not queried on every poll.
-                    byte[] sel = Send(d, ProtoZK.Frame(0, 9, new byte[] { 1 }));
-                    byte[] got = sel == null ? null : Send(d, ProtoZK.Frame(0, 19, new byte[0]));
+                    byte[] sel = Send(d, ProtoZK.Frame(0, 0x09, new byte[] { 1 }));
+                    byte[] got = sel == null ? null : Send(d, ProtoZK.Frame(0, 0x13, new byte[0]));
                     if (got == null)
                     {
                         AppInfo.Log("Lector conectado que no responde al protocolo ZKTeco.");
@@ -247,7 +247,7 @@ namespace GarnoVex
                         for (int i = 0; i < 14; i++) if (got[i + 1] != p[i]) { same = false; break; }
                     if (!same)
                     {
-                        byte[] r = Send(d, ProtoZK.Frame(0, 18, p));
+                        byte[] r = Send(d, ProtoZK.Frame(0, 0x12, p));
                         AppInfo.Log(r != null && r[0] == 0 ? "Lector conectado y configurado." : "El lector no aceptó la configuración.");
                     }
                     else
@@ -296,8 +296,8 @@ namespace GarnoVex
                         else
                         {
                             HidDevice d = rs[0];
-                            byte[] sel = Send(d, ProtoZK.Frame(0, 9, new byte[] { 1 }));
-                            byte[] got = sel == null ? null : Send(d, ProtoZK.Frame(0, 19, new byte[0]));
+                            byte[] sel = Send(d, ProtoZK.Frame(0, 0x09, new byte[] { 1 }));
+                            byte[] got = sel == null ? null : Send(d, ProtoZK.Frame(0, 0x13, new byte[0]));
                             if (got != null && got[0] == 0 && got.Length >= 15) { res = new byte[14]; Array.Copy(got, 1, res, 0, 14); }
                             else err = "msg.noresp";
                         }
@@ -324,15 +324,15 @@ namespace GarnoVex
                         int ok = 0;
                         foreach (HidDevice d in rs)
                         {
-                            byte[] sel = Send(d, ProtoZK.Frame(0, 9, new byte[] { 1 }));
-                            byte[] x = sel == null ? null : Send(d, ProtoZK.Frame(0, 18, p));
+                            byte[] sel = Send(d, ProtoZK.Frame(0, 0x09, new byte[] { 1 }));
+                            byte[] x = sel == null ? null : Send(d, ProtoZK.Frame(0, 0x12, p));
                             if (x != null && x[0] == 0) ok++;
                         }
                         if (rs.Count == 0) msg = "msg.noreader";
                         else if (ok == 0) msg = "msg.error";
                         else
                         {
-                            // The mode is saved only when at least one reader answered command 18
+                            // The mode is saved only when at least one reader answered command 12
                             // with status 0.
                             cfg.Mode = kr19 ? "kr610d" : "native";
                             cfg.Save();
