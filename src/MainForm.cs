@@ -641,9 +641,9 @@ internal class MainForm : Form {
         try {
             // KR610D mode always writes format 01 with Enter and no ';', '?' or ','. The toggles
             // are set to match so the frame, the log and the screen agree.
-            bool icon = wlGroup.Is(wlKr19);
-            byte code = icon ? (byte)0x01 : WlFormatCode();
-            if (icon) {
+            bool kr19 = wlGroup.Is(wlKr19);
+            byte code = kr19 ? (byte)0x01 : WlFormatCode();
+            if (kr19) {
                 wlSemi.Checked = false; wlQ.Checked = false; wlComma.Checked = false; wlEnter.Checked = true;
             }
             byte ub = wlUserOn.Checked ? Convert.ToByte(wlUser.Value.Trim(), 16) : (byte)0;
@@ -655,7 +655,7 @@ internal class MainForm : Form {
             byte[] e = Transact(ProtoWL.Frame(Convert.ToByte(wlId.Value.Trim(), 16), cfg), ProtoWL.Parse, "Marca blanca · grabar");
             if (e == null)
                 Log("El lector no responde (protocolo marca blanca).");
-            else if (e.Length > 0 && e[0] == 0x00 && icon)
+            else if (e.Length > 0 && e[0] == 0x00 && kr19)
                 GoToConverter("Lector grabado en «14 no. in HEX (7 byte)» con Enter. Conversor a 19 dígitos activado.");
             else if (e.Length > 0 && e[0] == 0x00)
                 Log("Formato " + code.ToString("X2") + " grabado. Respuesta: " + Hex.Of(e) + ". Pasa una tarjeta por la caja de prueba para comprobarlo.");
@@ -780,15 +780,15 @@ internal class MainForm : Form {
     Control BuildZkCommand() {
         Card c = new Card("Pruebas · modo comando");
         c.Controls.Add(UiKit.Text("Para el programa en segundo plano: comprobar si el PC puede leer la tarjeta directamente y si el lector deja de teclear en un modo concreto.", Theme.Gray, Theme.Base, 840));
-        Btn rw0 = new Btn("Leer modo", false);
-        rw0.Click += delegate { ZkCmd(0x0A, new byte[0], "ZKTeco · leer modo"); };
-        Btn w0 = new Btn("Poner modo 0", false);
-        w0.Click += delegate { ZkCmd(0x09, new byte[] { 0 }, "ZKTeco · modo 0"); };
-        Btn w1 = new Btn("Poner modo 1", false);
-        w1.Click += delegate { ZkCmd(0x09, new byte[] { 1 }, "ZKTeco · modo 1"); };
+        Btn readMode = new Btn("Leer modo", false);
+        readMode.Click += delegate { ZkCmd(0x0A, new byte[0], "ZKTeco · leer modo"); };
+        Btn mode0 = new Btn("Poner modo 0", false);
+        mode0.Click += delegate { ZkCmd(0x09, new byte[] { 0 }, "ZKTeco · modo 0"); };
+        Btn mode1 = new Btn("Poner modo 1", false);
+        mode1.Click += delegate { ZkCmd(0x09, new byte[] { 1 }, "ZKTeco · modo 1"); };
         InfoIcon modeInfo = new InfoIcon("Modo de trabajo del lector (comando 09 de ZKTeco). En uno de los dos modos el lector debería dejar de escribir solo al pasar la tarjeta. Pruébalo con el Bloc de notas: pon un modo, pasa la tarjeta y mira si escribe.");
         modeInfo.Margin = new Padding(6, 14, 0, 0);
-        c.Controls.Add(UiKit.Row(rw0, w0, w1, modeInfo));
+        c.Controls.Add(UiKit.Row(readMode, mode0, mode1, modeInfo));
 
         Btn rd = new Btn("Leer UID", true);
         rd.Click += delegate { ZkReadUid(false); };
@@ -802,8 +802,8 @@ internal class MainForm : Form {
         c.Controls.Add(zkUidLabel);
         c.Controls.Add(UiKit.Gap(8));
         c.Controls.Add(UiKit.Text("Más comandos del lector (sacados de ICReader.dll de ZKTeco)", Theme.Text, Theme.Bold, 840));
-        Btn rb = new Btn("Pitido", false);
-        rb.Click += delegate { ZkCmd(0x11, new byte[] { 5, 1 }, "ZKTeco · pitido"); };
+        Btn beep = new Btn("Pitido", false);
+        beep.Click += delegate { ZkCmd(0x11, new byte[] { 5, 1 }, "ZKTeco · pitido"); };
         Btn open = new Btn("Abrir antena", false);
         open.Click += delegate { ZkCmd(0x0D, new byte[0], "ZKTeco · abrir antena"); };
         Btn close = new Btn("Cerrar antena", false);
@@ -814,7 +814,7 @@ internal class MainForm : Form {
         sup.Click += delegate { ZkCmd(0x14, new byte[0], "ZKTeco · tarjetas soportadas (14)"); };
         InfoIcon moreInfo = new InfoIcon("«Pitido» sirve para comprobar que el lector obedece (debe pitar). La DESFire es una tarjeta «CPU tipo A»: si «Leer UID» no la ve, prueba «UID tarjeta CPU A». En modo comando puede que haya que abrir antes la antena.");
         moreInfo.Margin = new Padding(6, 14, 0, 0);
-        c.Controls.Add(UiKit.Row(rb, open, close, cpu, sup, moreInfo));
+        c.Controls.Add(UiKit.Row(beep, open, close, cpu, sup, moreInfo));
         Field rawCmd = new Field(null, "0C", 56, Theme.Mono);
         Field rawData = new Field(null, "", 260, Theme.Mono);
         Btn send = new Btn("Enviar", false);
@@ -1073,8 +1073,7 @@ internal class MainForm : Form {
         try {
             foreach (HidDevice d in order) {
                 if (!quiet) Log(what + "  TX → " + Hex.Of(frame));
-                bool wrote = d.Write(frame);
-                if (!wrote) { Log("   No se pudo enviar (error " + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ")"); continue; }
+                if (!d.Write(frame)) { Log("   No se pudo enviar (error " + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ")"); continue; }
                 // Each device gets up to six reads, 300 ms before the first and 150 ms before each
                 // later one, so about 1.05 s before giving up. A reply that parse does not
                 // recognise is read again, but a failed read moves straight on to the next device.
