@@ -191,19 +191,19 @@ namespace GarnoVex
             oSemi.Location = new Point(0, oy); oMid.Location = new Point(col2, oy); oy += oSemi.Height + Lay.S(6);
             oQ.Location = new Point(0, oy); oEnter.Location = new Point(col2, oy); oy += oQ.Height + Lay.S(12);
 
-            string[] oo = { L.T("o.normal"), L.T("o.reverse") };
-            string[] bo = { L.T("o.first"), L.T("o.last") };
+            string[] orderNames = { L.T("o.normal"), L.T("o.reverse") };
+            string[] bytesNames = { L.T("o.first"), L.T("o.last") };
             int segw = 0;
-            foreach (string s in new[] { oo[0], oo[1], bo[0], bo[1] }) segw = Math.Max(segw, Lay.W(s, Theme.Bold) + Lay.S(24));
-            var lo = Lbl(L.T("o.order")); var lb = Lbl(L.T("o.bytes"));
-            order = new Segmented(oo, segw); bytes = new Segmented(bo, segw);
-            int lw = Math.Max(Lay.W(lo.Text, Theme.Base), Lay.W(lb.Text, Theme.Base)) + Lay.S(12);
-            lo.Location = new Point(0, oy + (order.Height - lo.Height) / 2);
+            foreach (string s in new[] { orderNames[0], orderNames[1], bytesNames[0], bytesNames[1] }) segw = Math.Max(segw, Lay.W(s, Theme.Bold) + Lay.S(24));
+            var orderLabel = Lbl(L.T("o.order")); var bytesLabel = Lbl(L.T("o.bytes"));
+            order = new Segmented(orderNames, segw); bytes = new Segmented(bytesNames, segw);
+            int lw = Math.Max(Lay.W(orderLabel.Text, Theme.Base), Lay.W(bytesLabel.Text, Theme.Base)) + Lay.S(12);
+            orderLabel.Location = new Point(0, oy + (order.Height - orderLabel.Height) / 2);
             order.Location = new Point(lw, oy);
-            lb.Location = new Point(col2, oy + (bytes.Height - lb.Height) / 2);
+            bytesLabel.Location = new Point(col2, oy + (bytes.Height - bytesLabel.Height) / 2);
             bytes.Location = new Point(col2 + lw, oy);
             oy += order.Height;
-            opts.Controls.AddRange(new Control[] { oSemi, oMid, oQ, oEnter, lo, order, lb, bytes });
+            opts.Controls.AddRange(new Control[] { oSemi, oMid, oQ, oEnter, orderLabel, order, bytesLabel, bytes });
             opts.Bounds = new Rectangle(m, y, fw, oy);
             Controls.Add(opts);
 
