@@ -12,7 +12,7 @@ using System.Xml.Linq;
 using driver::GarnoVex;
 using Xunit;
 
-// The tray driver's jobs (JOBS.md D1-D9), through the Agent and its windows as Main makes them,
+// The tray driver's jobs, through the Agent and its windows as Main makes them,
 // against the stand-in; then the error paths and branches they rest on.
 public class DriverTests : IDisposable
 {
@@ -65,7 +65,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D1D2InstallStartsTheAgentAndUninstallRemovesIt()
+    public void InstallStartsTheAgentAndUninstallRemovesIt()
     {
         string bin = Path.GetDirectoryName(typeof(Agent).Assembly.Location), exe = AppInfo.InstalledExe;
         Process setup = Mono(bin, Path.Combine(bin, "ElsaFenUidDriver.exe")), remove = null;
@@ -119,7 +119,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D3AgentStartsHookedWithTrayLogAndConfigWindow()
+    public void AgentStartsHookedWithTrayLogAndConfigWindow()
     {
         Start(true);
         Assert.NotEqual(IntPtr.Zero, Stand.Get<IntPtr>(agent, "hook"));
@@ -133,7 +133,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D4PollSetsUpTheReaderAndFollowsPlugging()
+    public void PollSetsUpTheReaderAndFollowsPlugging()
     {
         Start();
         Wait(() => Tray.Text.EndsWith("· lector conectado"));
@@ -148,7 +148,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D5CardIsTypedAsTheNumberAndShownInMenuAndInfo()
+    public void CardIsTypedAsTheNumberAndShownInMenuAndInfo()
     {
         Start();
         Configured();
@@ -169,7 +169,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D6OtherTypingPassesUnchangedAndAnotherFormatWarns()
+    public void OtherTypingPassesUnchangedAndAnotherFormatWarns()
     {
         Start();
         Configured();
@@ -187,7 +187,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D7MenuPausesSetsAutostartSwitchesLanguageAndExits()
+    public void MenuPausesSetsAutostartSwitchesLanguageAndExits()
     {
         Start();
         Item("Activo").PerformClick();
@@ -213,7 +213,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D8InfoWindowShowsModeFolderHashAndReaderState()
+    public void InfoWindowShowsModeFolderHashAndReaderState()
     {
         Stand.Put("unplugged", "");
         Start();
@@ -231,7 +231,7 @@ public class DriverTests : IDisposable
     }
 
     [Fact]
-    public void D9ConfigReadsLoadsFactoryAndSavesNativeMode()
+    public void ConfigReadsLoadsFactoryAndSavesNativeMode()
     {
         Start();
         Configured();

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using GarnoVex;
 using Xunit;
 
-// GarnoVex's jobs (JOBS.md G1-G8), through MainForm as Main makes it, against the stand-in.
+// GarnoVex's jobs, through MainForm as Main makes it, against the stand-in.
 public class GarnoVexTests : IDisposable
 {
     MainForm f;
@@ -39,7 +39,7 @@ public class GarnoVexTests : IDisposable
     string Params { get { return Hex.Of(Hex.Parse(File.ReadAllText(Path.Combine(Stand.State, "params")))); } }
 
     [Fact]
-    public void G1StartOpensTheChosenPageAndErrorsAreWrittenDown()
+    public void StartOpensTheChosenPageAndErrorsAreWrittenDown()
     {
         Assert.True(Page(3).Visible);
         Assert.False(Page(0).Visible);
@@ -54,7 +54,7 @@ public class GarnoVexTests : IDisposable
     }
 
     [Fact]
-    public void G2ConverterTypesTheNumberIntoThePreviousWindow()
+    public void ConverterTypesTheNumberIntoThePreviousWindow()
     {
         ScanBox scan = Get<ScanBox>("scan");
         Stand.Type(scan, Keys.D0, Keys.D4, Keys.A, Keys.D1, Keys.B, Keys.D2, Keys.C, Keys.D3, Keys.D, Keys.D4, Keys.E, Keys.D5, Keys.F, Keys.D6, Keys.Enter);
@@ -68,7 +68,7 @@ public class GarnoVexTests : IDisposable
     }
 
     [Fact]
-    public void G3RuleChangesTheExampleAndIsSavedForTheNextStart()
+    public void RuleChangesTheExampleAndIsSavedForTheNextStart()
     {
         Get<Toggle>("tRev").Checked = true;
         Get<Segmented>("segPad").Index = 1;
@@ -84,7 +84,7 @@ public class GarnoVexTests : IDisposable
     }
 
     [Fact]
-    public void G4DeducesTheRuleFromRealPairs()
+    public void DeducesTheRuleFromRealPairs()
     {
         Rule want = new Rule { PadPos = 2, PadVal = 0x00 };
         string[] uids = { "04A1B2C3D4E5F6", "04112233445566", "880400000000007F" };
@@ -104,7 +104,7 @@ public class GarnoVexTests : IDisposable
     }
 
     [Fact]
-    public void G5WhiteLabelWritesAndReadsTheFormat()
+    public void WhiteLabelWritesAndReadsTheFormat()
     {
         TileGroup g = Get<TileGroup>("wlGroup");
         g.Select(g.Items[2]);
@@ -133,7 +133,7 @@ public class GarnoVexTests : IDisposable
     }
 
     [Fact]
-    public void G6ZktecoWritesReadsAndResetsTheParameters()
+    public void ZktecoWritesReadsAndResetsTheParameters()
     {
         Get<TileGroup>("zkGroup").Select(Get<List<Tile>>("zkTiles")[1]);
         Get<Toggle>("zkSemiBefore").Checked = true;
@@ -159,7 +159,7 @@ public class GarnoVexTests : IDisposable
     }
 
     [Fact]
-    public void G7CommandModeAnswersEveryButtonAndPollsTheUid()
+    public void CommandModeAnswersEveryButtonAndPollsTheUid()
     {
         Control p = Page(2);
         Stand.Click(p, "Poner modo 0");
@@ -191,7 +191,7 @@ public class GarnoVexTests : IDisposable
         Assert.Contains("Lectura continua parada: el lector no responde.", Log);
     }
     [Fact]
-    public void G8DiagnosticsListsTheReaderAndTheHeaderFollowsIt()
+    public void DiagnosticsListsTheReaderAndTheHeaderFollowsIt()
     {
         ComboBox devs = Get<ComboBox>("devs");
         Label header = Get<Label>("devStatus");
